@@ -27,7 +27,7 @@ namespace Tandem.Tests
         public static int Tandem(out string output, params string[] args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono");
-            psi.Arguments = "\"" + typeof(Store).Assembly.Location + "\"";
+            psi.Arguments = "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tandem.exe") + "\"";
             foreach (string arg in args) psi.Arguments += " \"" + arg + "\"";
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;

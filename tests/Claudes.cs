@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+namespace Tandem.Tests
+{
+    // The Claude Desktop stand-in of stubs/claude, installed in the test HOME, and the processes
+    // the tests start from it.
+    static class Claudes
+    {
+        public static readonly string StandIn = System.IO.Path.GetFullPath(System.IO.Path.Combine(
+            AppDomain.CurrentDomain.BaseDirectory,
+            "../../../../stubs/claude/bin/Debug/net48/claude.exe"));
+
+        public static string Install(string folder, string name = "claude.exe")
+        {
+            string exe = System.IO.Path.Combine(folder, name);
+            Directory.CreateDirectory(folder);
+            File.Copy(StandIn, exe, true);
+            return exe;
+        }
+
+        public static string InstallClassic(string version)
+        {
+            return Install(System.IO.Path.Combine(Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData), "AnthropicClaude", "app-" + version));
+        }
+
+        // The running Claude of that profile, once it shows up
+        public static RunningClaude WaitFor(Profile p, Func<RunningClaude, bool> ready = null)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                RunningClaude r = ClaudeApp.Find(p, ClaudeApp.GetRunning());
+                if (r != null && (ready == null || ready(r))) return r;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("No Claude for " + p.Name);
+        }
+
+        public static string[] Read(int pid, string what)
+        {
+            return File.ReadAllText("/proc/" + pid + "/" + what).TrimEnd('\0').Split('\0');
+        }
+
+        // Ends every process run from a claude.exe under the test HOME.
+        public static void EndAll()
+        {
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(System.IO.Path.GetFileName(dir), out pid)) continue;
+                try
+                {
+                    foreach (string arg in Read(pid, "cmdline"))
+                        if (arg.StartsWith(Home.Path) && arg.EndsWith("claude.exe")) Process.GetProcessById(pid).Kill();
+                }
+                catch (Exception) { }
+            }
+        }
+    }
+}
