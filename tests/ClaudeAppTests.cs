@@ -51,11 +51,13 @@ namespace Tandem.Tests
             Store store = Store.Load();
             Profile work = store.Add("work");
             ClaudeApp.Start(work);
-            RunningClaude running = Claudes.WaitFor(work);
+            RunningClaude running = Claudes.NewSession(work);
+            Assert.Single(Claudes.Started(a => a.StartsWith(work.Dir)));
 
             string output;
             Assert.Equal(0, Home.Tandem(out output, "--stop", "work"));
             Assert.False(Directory.Exists("/proc/" + running.Pid));
+            Assert.Empty(Claudes.Started(a => a.StartsWith(work.Dir)));
             Assert.Null(ClaudeApp.Find(work, ClaudeApp.GetRunning()));
             Assert.False(ClaudeApp.Stop(work));
         }
@@ -96,7 +98,7 @@ namespace Tandem.Tests
             using (System.Diagnostics.Process.Start(elsewhere)) { }
             Profile normal = new Profile { Name = "Claude" };
             Claudes.WaitFor(normal);
-            Assert.Equal(elsewhere.Replace('/', '\\'), ClaudeApp.FindExe());
+            Assert.Equal("/" + elsewhere.Substring(1).Replace('/', '\\'), ClaudeApp.FindExe());
             Claudes.EndAll();
             Directory.Delete(Path.Combine(Home.Path, "elsewhere"), true);
 

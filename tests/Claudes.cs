@@ -40,23 +40,51 @@ namespace Tandem.Tests
             throw new TimeoutException("No Claude for " + p.Name);
         }
 
+        // The main window of that Claude, once it shows
+        public static IntPtr WindowOf(int pid)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                IntPtr window = Win32.MainWindowOf(pid);
+                if (window != IntPtr.Zero) return window;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("No window for " + pid);
+        }
+
+        // Presses "New Code session" in the profile's Claude and waits for the session.
+        public static RunningClaude NewSession(Profile p)
+        {
+            RunningClaude running = WaitFor(p);
+            X.Click(WindowOf(running.Pid), 92, 108);
+            return WaitFor(p, r => r.Sessions == running.Sessions + 1);
+        }
+
         public static string[] Read(int pid, string what)
         {
             return File.ReadAllText("/proc/" + pid + "/" + what).TrimEnd('\0').Split('\0');
         }
 
-        // Ends every process run from a claude.exe under the test HOME.
-        public static void EndAll()
+        // The processes with an argument that fits
+        public static List<int> Started(Func<string, bool> fits)
         {
+            List<int> found = new List<int>();
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
                 int pid;
                 if (!int.TryParse(System.IO.Path.GetFileName(dir), out pid)) continue;
-                try
-                {
-                    foreach (string arg in Read(pid, "cmdline"))
-                        if (arg.StartsWith(Home.Path) && arg.EndsWith("claude.exe")) Process.GetProcessById(pid).Kill();
-                }
+                try { if (Array.Exists(Read(pid, "cmdline"), a => fits(a))) found.Add(pid); }
+                catch (IOException) { }         // it ended meanwhile
+            }
+            return found;
+        }
+
+        // Ends every process run from a claude.exe under the test HOME, and the terminals opened.
+        public static void EndAll()
+        {
+            foreach (int pid in Started(a => a.StartsWith(Home.Path) && a.EndsWith("claude.exe") || a.StartsWith("Claude Code - ")))
+            {
+                try { Process.GetProcessById(pid).Kill(); }
                 catch (Exception) { }
             }
         }

@@ -33,8 +33,10 @@ namespace Tandem.Tests
             psi.RedirectStandardOutput = true;
             using (Process p = Process.Start(psi))
             {
-                output = p.StandardOutput.ReadToEnd();
+                // A Claude it starts holds on to the output, so it is not read to its end.
+                System.Threading.Tasks.Task<string> read = p.StandardOutput.ReadToEndAsync();
                 if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("Tandem.exe " + psi.Arguments); }
+                output = read.Wait(1000) ? read.Result : "";
                 return p.ExitCode;
             }
         }

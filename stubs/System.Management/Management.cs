@@ -3,7 +3,7 @@
 //   SELECT ... FROM Win32_Process [WHERE Name = '...']
 // from /proc, fresh on every Get(). A Windows program run by Mono is named by the first argument
 // of its command line that ends in ".exe"; its ExecutablePath is written with backslashes, as
-// Windows writes a path.
+// Windows writes a path, below the root "/" that stands for the drive (Mono starts such a path).
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -59,7 +59,8 @@ namespace System.Management
             if (program >= 0 && !path.StartsWith("/")) path = Path.Combine(ReadLink(proc + "/cwd"), path);
             if (program < 0) program = 0;
 
-            StringBuilder command = new StringBuilder("\"" + path.Replace('/', '\\') + "\"");
+            string windowsPath = "/" + path.Substring(1).Replace('/', '\\');
+            StringBuilder command = new StringBuilder("\"" + windowsPath + "\"");
             for (int i = program + 1; i < args.Length; i++)
             {
                 string arg = args[i];
@@ -75,7 +76,7 @@ namespace System.Management
             properties["ProcessId"] = (uint)pid;
             properties["ParentProcessId"] = uint.Parse(fields[1]);
             properties["Name"] = path.Substring(path.LastIndexOf('/') + 1);
-            properties["ExecutablePath"] = path.Replace('/', '\\');
+            properties["ExecutablePath"] = windowsPath;
             properties["CommandLine"] = command.ToString();
             return new ManagementBaseObject(properties);
         }
