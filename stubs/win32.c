@@ -33,7 +33,7 @@ int AttachConsole(int pid)
 static Display *display;
 static pthread_mutex_t lock = PTHREAD_RECURSIVE_MUTEX_INITIALIZER_NP;
 static int (*mono_handler)(Display *, XErrorEvent *);
-static int failed;
+static int failed, depth;    /* EnumWindows' callback calls in again */
 
 static int remember(Display *d, XErrorEvent *e)
 {
@@ -46,16 +46,16 @@ static Display *begin(void)
 {
     pthread_mutex_lock(&lock);
     if (display == NULL) display = XOpenDisplay(NULL);
-    mono_handler = XSetErrorHandler(remember);
-    failed = 0;
+    if (depth++ == 0) mono_handler = XSetErrorHandler(remember);
     return display;
 }
 
 static int end(int result)
 {
     if (display != NULL) XSync(display, False);
-    XSetErrorHandler(mono_handler);
     result = failed ? 0 : result;
+    failed = 0;
+    if (--depth == 0) XSetErrorHandler(mono_handler);
     pthread_mutex_unlock(&lock);
     return result;
 }
