@@ -28,28 +28,32 @@ namespace Tandem.Tests
                 Environment.SpecialFolder.LocalApplicationData), "AnthropicClaude", "app-" + version));
         }
 
-        // The running Claude of that profile, once it shows up
-        public static RunningClaude WaitFor(Profile p, Func<RunningClaude, bool> ready = null)
+        // What get gives once it is not null or zero, asked every 100 ms for 10 s
+        public static T Until<T>(Func<T> get, string what)
         {
             for (int i = 0; i < 100; i++)
             {
-                RunningClaude r = ClaudeApp.Find(p, ClaudeApp.GetRunning());
-                if (r != null && (ready == null || ready(r))) return r;
+                T found = get();
+                if (!EqualityComparer<T>.Default.Equals(found, default(T))) return found;
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("No Claude for " + p.Name);
+            throw new TimeoutException("No " + what);
+        }
+
+        // The running Claude of that profile, once it shows up
+        public static RunningClaude WaitFor(Profile p, Func<RunningClaude, bool> ready = null)
+        {
+            return Until(() =>
+            {
+                RunningClaude r = ClaudeApp.Find(p, ClaudeApp.GetRunning());
+                return r != null && (ready == null || ready(r)) ? r : null;
+            }, "Claude for " + p.Name);
         }
 
         // The main window of that Claude, once it shows
         public static IntPtr WindowOf(int pid)
         {
-            for (int i = 0; i < 100; i++)
-            {
-                IntPtr window = Win32.MainWindowOf(pid);
-                if (window != IntPtr.Zero) return window;
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("No window for " + pid);
+            return Until(() => Win32.MainWindowOf(pid), "window for " + pid);
         }
 
         // Presses "New Code session" in the profile's Claude and waits for the session.

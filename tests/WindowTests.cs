@@ -95,18 +95,10 @@ namespace Tandem.Tests
         // What /proc tells of the terminal with that title
         static List<string> Terminal(string title, string what)
         {
-            for (int i = 0; i < 100; i++)
-            {
-                List<int> found = Claudes.Started(a => a == title);
-                if (found.Count > 0)
-                {
-                    // It opens in the home folder, where .tandem is.
-                    Assert.True(Directory.Exists("/proc/" + found[0] + "/cwd/.tandem"));
-                    return new List<string>(Claudes.Read(found[0], what));
-                }
-                System.Threading.Thread.Sleep(100);
-            }
-            throw new TimeoutException("No terminal " + title);
+            int pid = Claudes.Until(() => Claudes.Started(a => a == title).Find(found => found > 0), "terminal " + title);
+            // It opens in the home folder, where .tandem is.
+            Assert.True(Directory.Exists("/proc/" + pid + "/cwd/.tandem"));
+            return new List<string>(Claudes.Read(pid, what));
         }
     }
 }
