@@ -425,6 +425,8 @@ namespace Tandem
             Profile p = row.Profile;
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Font = Ui.Small;
+            // Each opening builds a new menu, so it is disposed once closed and its click handled.
+            menu.Closed += delegate { BeginInvoke(new MethodInvoker(menu.Dispose)); };
 
             if (row.Running)
                 Item(menu, "Relaunch", delegate { StopProfile(p, true); });
@@ -528,6 +530,8 @@ namespace Tandem
         {
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Font = Ui.Small;
+            // Each opening builds a new menu, so it is disposed once closed and its click handled.
+            menu.Closed += delegate { BeginInvoke(new MethodInvoker(menu.Dispose)); };
 
             ToolStripMenuItem keep = Item(menu, "Keep running in the tray when closed", delegate
             {

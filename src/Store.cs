@@ -240,8 +240,14 @@ namespace Tandem
             name = (name ?? "").Trim();
             CheckName(name, null);
             // The default folder is under ProfilesRoot and is kept when it already exists, so an
-            // earlier account folder of that name is used again.
+            // earlier account folder of that name that no profile uses is used again.
             string dir = Path.Combine(ProfilesRoot, name);
+            // A profile renamed away from this name still uses that folder, so the new profile
+            // gets a numbered folder of its own and the two never share one account.
+            for (int n = 2; Profiles.Exists(q => !q.IsDefault && string.Equals(q.Dir.TrimEnd('\\'), dir, StringComparison.OrdinalIgnoreCase)); n++)
+            {
+                dir = Path.Combine(ProfilesRoot, name + "-" + n);
+            }
             if (!Directory.Exists(dir))
             {
                 // Another manager's folder, with the account already in it, is used as is

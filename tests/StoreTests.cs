@@ -37,10 +37,12 @@ namespace Tandem.Tests
             Assert.Throws<ArgumentException>(() => store.Rename(work, "home"));
             store.Rename(work, "Work");
             store.Rename(work, "job");
+            // The renamed profile keeps its folder, so a new "work" gets a folder of its own.
+            Assert.NotEqual(work.Dir, store.Add("work").Dir);
             store.Remove(store.Find("home"));
 
             Store again = Store.Load();
-            Assert.Equal(new[] { "Claude", "job" }, again.Profiles.ConvertAll(p => p.Name));
+            Assert.Equal(new[] { "Claude", "job", "work" }, again.Profiles.ConvertAll(p => p.Name));
             Assert.Equal(work.Dir, again.Find("JOB").Dir);
         }
 
