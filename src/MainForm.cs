@@ -52,7 +52,7 @@ namespace Tandem
             this.store = store;
             this.snapshotPath = snapshotPath;
 
-            Text = "Tandem for Claude";
+            Text = AppInfo.Title;
             Font = Ui.Small;
             BackColor = Ui.Bg;
             FormBorderStyle = FormBorderStyle.FixedSingle;
@@ -108,7 +108,7 @@ namespace Tandem
             }
 
             tray.Icon = Icon;
-            tray.Text = "Tandem for Claude";
+            tray.Text = AppInfo.Title;
             tray.Visible = store.KeepInTray;
             tray.MouseClick += delegate(object s, MouseEventArgs e)
             {
@@ -318,12 +318,12 @@ namespace Tandem
 
         private void Problem(Exception ex)
         {
-            MessageBox.Show(this, ex.Message, "Tandem for Claude", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, ex.Message, AppInfo.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         private bool Confirm(string question)
         {
-            return MessageBox.Show(this, question, "Tandem for Claude", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+            return MessageBox.Show(this, question, AppInfo.Title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
         }
 
         private async void LaunchOrShow(Row row)
@@ -544,12 +544,12 @@ namespace Tandem
 
             Item(menu, "Add Tandem to the Start menu", delegate
             {
-                try { Shortcuts.CreateForApp(Environment.SpecialFolder.Programs); SetNote("Tandem for Claude is now in the Start menu."); }
+                try { Shortcuts.CreateForApp(Environment.SpecialFolder.Programs); SetNote(AppInfo.Title + " is now in the Start menu."); }
                 catch (Exception ex) { Problem(ex); }
             });
             Item(menu, "Create desktop shortcut for Tandem", delegate
             {
-                try { Shortcuts.CreateForApp(Environment.SpecialFolder.DesktopDirectory); SetNote("Shortcut 'Tandem for Claude' is on the desktop."); }
+                try { Shortcuts.CreateForApp(Environment.SpecialFolder.DesktopDirectory); SetNote("Shortcut '" + AppInfo.Title + "' is on the desktop."); }
                 catch (Exception ex) { Problem(ex); }
             });
             Item(menu, "Open settings folder", delegate
@@ -560,8 +560,8 @@ namespace Tandem
             menu.Items.Add(new ToolStripSeparator());
             Item(menu, "About", delegate
             {
-                string line = "Tandem for Claude 1.0.0" +
-                    "\nRun several Claude Desktop accounts side by side.\n\nFree and open source. It collects nothing and never goes online.\n\nUnofficial tool. Not made by, affiliated with or endorsed by Anthropic.\n\"Claude\" is a trademark of Anthropic.";
+                string line = AppInfo.Title + " " + AppInfo.Version +
+                    "\n" + AppInfo.Tagline + "\n\nFree and open source. It collects nothing and never goes online.\n\n" + AppInfo.Disclaimer;
                 if (AppInfo.Website != "") line = line + "\n\n" + AppInfo.Website;
                 MessageBox.Show(this, line, "About", MessageBoxButtons.OK, MessageBoxIcon.Information);
             });

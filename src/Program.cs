@@ -72,7 +72,7 @@ namespace Tandem
                 }
                 else
                 {
-                    MessageBox.Show(e.Message, "Tandem for Claude",
+                    MessageBox.Show(e.Message, AppInfo.Title,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
                 return 1;
@@ -128,7 +128,7 @@ namespace Tandem
                         // If the open window has not made its event yet, OpenExisting throws and
                         // the second run just exits quietly.
                         using (System.Threading.EventWaitHandle h = System.Threading.EventWaitHandle
-                            .OpenExisting(@"Local\TandemForClaude.Show"))
+                            .OpenExisting(MainForm.ShowEventName))
                         {
                             h.Set();
                         }

@@ -16,7 +16,7 @@ namespace Tandem
 
         public static string ForApp(Environment.SpecialFolder folder)
         {
-            return Path.Combine(Environment.GetFolderPath(folder), "Tandem for Claude.lnk");
+            return Path.Combine(Environment.GetFolderPath(folder), AppInfo.Title + ".lnk");
         }
 
         public static void CreateForProfile(Profile p, Environment.SpecialFolder folder)
@@ -29,7 +29,7 @@ namespace Tandem
 
         public static void CreateForApp(Environment.SpecialFolder folder)
         {
-            Create(ForApp(folder), "", "Run several Claude Desktop accounts side by side.");
+            Create(ForApp(folder), "", AppInfo.Tagline);
         }
 
         // Makes the .lnk file through WScript.Shell

@@ -51,7 +51,7 @@ namespace Tandem
             {
                 return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    "." + "Tandem".ToLowerInvariant());
+                    "." + AppInfo.Name.ToLowerInvariant());
             }
         }
 
@@ -180,7 +180,7 @@ namespace Tandem
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string[] roots = {
                 Roaming,
-                Path.Combine(local, @"Packages\Claude_pzs8sxrjxfjjc\LocalCache\Roaming")
+                Path.Combine(local, @"Packages\Claude_" + ClaudeApp.PublisherId + @"\LocalCache\Roaming")
             };
             string[] names = { "ClaudeProfiles", "MultiDeskClaude-Profiles" };
 
