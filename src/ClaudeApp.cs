@@ -210,7 +210,7 @@ namespace Tandem
         public static List<RunningClaude> GetRunning()
         {
             var all = QueryProcesses();
-            var byDir = new List<RunningClaude>();
+            var running = new List<RunningClaude>();
 
             foreach (ProcessRow row in all)
             {
@@ -232,9 +232,9 @@ namespace Tandem
 
                 // One entry per top process. Two processes on the same directory give two entries,
                 // and Find returns the first of them.
-                byDir.Add(r);
+                running.Add(r);
             }
-            return byDir;
+            return running;
         }
 
         // The default profile is the one with no user-data-dir.
@@ -344,7 +344,7 @@ namespace Tandem
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
             // Waiting for taskkill means a following GetRunning no longer sees the profile.
-            using (Process p2 = Process.Start(psi)) { p2.WaitForExit(); }
+            using (Process taskkill = Process.Start(psi)) { taskkill.WaitForExit(); }
             return true;
         }
 

@@ -17,7 +17,7 @@ namespace Tandem
         /// </summary>
         public const string ShowEventName = "Local\\TandemForClaude.Show";
 
-        const int Width0 = 552;
+        const int WindowWidth = 552;
         const int RowHeight = 66;
 
         class Row
@@ -153,7 +153,7 @@ namespace Tandem
             tileButton.Location = new Point(addButton.Right + Ui.Px(8), below);
             settingsButton.Location = new Point(tileButton.Right + Ui.Px(8), below);
             note.Location = new Point(Ui.Px(18), addButton.Bottom + Ui.Px(9));
-            ClientSize = new Size(Ui.Px(Width0), note.Bottom + Ui.Px(12));
+            ClientSize = new Size(Ui.Px(WindowWidth), note.Bottom + Ui.Px(12));
         }
 
         private Row NewRow(Profile p)
@@ -162,7 +162,7 @@ namespace Tandem
             row.Profile = p;
             // Card width leaves 16 px on each side of the 552 px window: 552 - 32 = 520, before
             // Ui.Px scaling.
-            int cardWidth = Ui.Px(Width0 - 32);
+            int cardWidth = Ui.Px(WindowWidth - 32);
 
             Panel card = new Panel();
             card.Size = new Size(cardWidth, Ui.Px(RowHeight));
@@ -577,10 +577,8 @@ namespace Tandem
         {
             ContextMenuStrip menu = tray.ContextMenuStrip;
             menu.Items.Clear();
-            foreach (Row r in rows)
+            foreach (Row row in rows)
             {
-                // Each handler keeps its own row.
-                Row row = r;
                 Item(menu, (row.Running ? "Show " : "Open ") + row.Profile.Name, delegate { LaunchOrShow(row); });
             }
             menu.Items.Add(new ToolStripSeparator());

@@ -273,10 +273,10 @@ namespace Tandem
                 }
             }
 
-            Profile p2 = new Profile { Name = name, Dir = dir };
-            Profiles.Add(p2);
+            Profile profile = new Profile { Name = name, Dir = dir };
+            Profiles.Add(profile);
             Save();
-            return p2;
+            return profile;
         }
 
         public void Rename(Profile p, string newName)
