@@ -6,7 +6,7 @@ namespace Tandem
     internal static class Program
     {
         const string Help =
-            "Tandem for Claude - run several Claude Desktop accounts side by side.\n\n" +
+            AppInfo.Title + " - run several Claude Desktop accounts side by side.\n\n" +
             "  Tandem.exe                  open the window\n" +
             "  Tandem.exe --launch NAME    start one profile, or bring it to the front\n" +
             "  Tandem.exe --stop NAME      stop one profile and everything it started\n" +
